@@ -207,7 +207,7 @@ namespace kintone2pptx2
         guest = "guest/" + space_id + "/";
       }
 
-      string url = "https://" + this.domain + ".cybozu.com/k/" + guest + "v1/" + sub_url;
+      string url = (Environment.GetEnvironmentVariable("KINTONE_URL") ?? "https://" + this.domain + ".cybozu.com") + "/k/" + guest + "v1/" + sub_url;
       StringContent content = null;
       if (mainObj != null)
       {
@@ -380,16 +380,15 @@ namespace kintone2pptx2
         DateTime utcDateTime;
         // A value that will not parse throws here. That aborts insertData partway through, after
         // the delete has already run.
-        if (!DateTime.TryParse(utcTime, out utcDateTime))
+        if (!DateTime.TryParse(utcTime, null, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out utcDateTime))
         {
             throw new ArgumentException("Invalid UTC time format");
         }
 
-        // This Windows time zone id exists only on Windows. Example: 2024-01-01T00:00:00Z becomes
-        // 2024-01-01 09:00:00.
-        TimeZoneInfo jstZone = TimeZoneInfo.FindSystemTimeZoneById("Tokyo Standard Time");
-        // ConvertTimeFromUtc throws if TryParse produced a Local-kind value. An input ending in Z
-        // can produce one on a non-UTC machine, so the input format matters.
+        // JST は夏時間のない UTC+9 なので、どの OS でも同じ時差で作る。例: 2024-01-01T00:00:00Z は
+        // 2024-01-01 09:00:00 になる。
+        TimeZoneInfo jstZone = TimeZoneInfo.CreateCustomTimeZone("JST", TimeSpan.FromHours(9), "JST", "JST");
+        // TryParse が UTC として読むので、ConvertTimeFromUtc には UTC の値が渡る
         DateTime jstDateTime = TimeZoneInfo.ConvertTimeFromUtc(utcDateTime, jstZone);
 
         return jstDateTime.ToString("yyyy-MM-dd HH:mm:ss");
