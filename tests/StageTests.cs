@@ -20,11 +20,12 @@ namespace kintone2pptx2.Tests
   {
     private static readonly string exeDir = AppDomain.CurrentDomain.BaseDirectory;
     private readonly string before = Directory.GetCurrentDirectory();
+    private readonly string dir;
     private HttpListener kintone;
 
     public StageTests()
     {
-      string dir = Path.Combine(Path.GetTempPath(), "kintone2pptx2-" + Guid.NewGuid().ToString("N"));
+      dir = Path.Combine(Path.GetTempPath(), "kintone2pptx2-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(Path.Combine(dir, "conf"));
       Directory.SetCurrentDirectory(dir);
     }
@@ -34,6 +35,7 @@ namespace kintone2pptx2.Tests
       kintone?.Stop();
       Environment.SetEnvironmentVariable("KINTONE_URL", null);
       Directory.SetCurrentDirectory(before);
+      Directory.Delete(dir, true);
     }
 
     // 見本アプリ (stubs/kintone/sample-app.json) を変えて kintone の代わりを空きポートで立て、KINTONE_URL をそこへ向ける
@@ -170,7 +172,7 @@ namespace kintone2pptx2.Tests
       Download();
 
       var records = Read("records.json");
-      Assert.Equal(1201, records.Select(r => (string)r["レコード番号"]["value"]).Distinct().Count());
+      Assert.Equal(Enumerable.Range(1, 1201), records.Select(r => (int)r["レコード番号"]["value"]).OrderBy(n => n));
       Assert.All(records, r => Assert.Equal(new[] { "レコード番号", "件名" }, ((JObject)r).Properties().Select(p => p.Name)));
     }
 
