@@ -30,24 +30,48 @@ namespace kintone2pptx2
     // フィールド取得
     private void btnGetFields_Click(object sender, EventArgs e)
     {
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.GetFields();
+      GetFields();
       MessageBox.Show(this, "フィールドを取得しました。");
     }
 
     // レコード取得
     private void btnGetRecords_Click(object sender, EventArgs e)
     {
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.LoadFields();
-      lib.GetRecords();
+      GetRecords();
       MessageBox.Show(this, "レコードを取得しました。");
     }
 
     // DB作成
     private void btnCreateDb_Click(object sender, EventArgs e)
+    {
+      CreateDb();
+      MessageBox.Show(this, "データベースを作成しました。");
+    }
+
+    // 検索実行
+    private void btnSearch_Click(object sender, EventArgs e)
+    {
+      Search();
+      MessageBox.Show(this, "検索を実行しました。");
+    }
+
+    // 各段階がライブラリを呼ぶ順 (テストもこれを通す)
+    internal static void GetFields()
+    {
+      var lib = new kintone2pptx_lib();
+      lib.LoadConf();
+      lib.GetFields();
+    }
+
+    internal static void GetRecords()
+    {
+      var lib = new kintone2pptx_lib();
+      lib.LoadConf();
+      lib.LoadFields();
+      lib.GetRecords();
+    }
+
+    internal static void CreateDb()
     {
       var lib = new kintone2pptx_lib();
       lib.LoadConf();
@@ -55,16 +79,13 @@ namespace kintone2pptx2
       lib.loadRecords();
       lib.CreateTable();
       lib.insertData();
-      MessageBox.Show(this, "データベースを作成しました。");
     }
 
-    // 検索実行
-    private void btnSearch_Click(object sender, EventArgs e)
+    internal static void Search()
     {
       var lib = new kintone2pptx_lib();
       lib.LoadConf();
       lib.sqlExecute();
-      MessageBox.Show(this, "検索を実行しました。");
     }
 
     // パワポ作成

@@ -63,27 +63,11 @@ namespace kintone2pptx2.Tests
 
     private static JArray Read(string file) => JArray.Parse(File.ReadAllText("conf/" + file));
 
-    // フィールド取得とレコード取得
+    // フィールド取得とレコード取得 (画面のボタンと同じ呼び出し)
     private static void Download()
     {
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.GetFields();
-      lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.LoadFields();
-      lib.GetRecords();
-    }
-
-    // DB作成
-    private static void CreateDb()
-    {
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.LoadFields();
-      lib.loadRecords();
-      lib.CreateTable();
-      lib.insertData();
+      Form1.GetFields();
+      Form1.GetRecords();
     }
 
     // database.sqlite に問い合わせ、各行を "|" でつないだ文字列で返す
@@ -147,9 +131,7 @@ namespace kintone2pptx2.Tests
       StartKintone();
       WriteConf();
 
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.GetFields();
+      Form1.GetFields();
 
       var codes = new[] { "レコード番号", "件名", "受付日時", "期日", "状態", "金額" };
       Assert.Equal(codes, Read("全フィールド.json").Values<string>());
@@ -209,10 +191,7 @@ namespace kintone2pptx2.Tests
       File.Delete("conf/records.json");
       WriteConf(conf => conf["api_token"] = "wrong");
 
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.LoadFields();
-      Assert.ThrowsAny<Exception>(() => lib.GetRecords());
+      Assert.ThrowsAny<Exception>(() => Form1.GetRecords());
       Assert.False(File.Exists("conf/records.json"));
     }
 
@@ -223,8 +202,8 @@ namespace kintone2pptx2.Tests
       WriteConf();
       Download();
 
-      CreateDb();
-      CreateDb(); // 二度目の取り込みで行は増えない
+      Form1.CreateDb();
+      Form1.CreateDb(); // 二度目の取り込みで行は増えない
 
       Assert.Equal(new[] { "レコード番号|TEXT", "件名|TEXT", "受付日時|TIMESTAMP", "期日|TIMESTAMP", "状態|TEXT", "金額|NUMBER" },
         Rows("select name, type from pragma_table_info('tbl1')"));
@@ -246,13 +225,11 @@ namespace kintone2pptx2.Tests
       StartKintone();
       WriteConf();
       Download();
-      CreateDb();
+      Form1.CreateDb();
       File.WriteAllText("conf/検索式.json", new JObject { ["{全件}"] = "select count(*) from table",
         ["{完了}"] = "select count(*) from table where 状態 = '完了'" }.ToString());
 
-      var lib = new kintone2pptx_lib();
-      lib.LoadConf();
-      lib.sqlExecute();
+      Form1.Search();
 
       var data = JObject.Parse(File.ReadAllText("conf/ppt用データ.json"));
       Assert.Equal("6", (string)data["{全件}"]);
@@ -284,7 +261,7 @@ namespace kintone2pptx2.Tests
       StartKintone();
       WriteConf();
       Download();
-      CreateDb();
+      Form1.CreateDb();
       var fields = new JArray("レコード番号", "状態");
 
       var lib = new sqlite3_lib();
