@@ -310,8 +310,8 @@ namespace kintone2pptx2
     // sqliteテーブルを作る
     public void CreateTable()
     {
-      // The table name and column names are concatenated into SQL. They work only while the app id
-      // and field codes are valid SQLite identifiers.
+      // The table name is concatenated into SQL, so the app id must make a valid SQLite identifier.
+      // 列名 (フィールドコード) は " で囲み、中の " は二つにして SQL に入れる。
       string tb = "tbl" + app_id; // app_id is :テーブル名
       // SQLite データベースの接続
       SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
@@ -349,14 +349,14 @@ namespace kintone2pptx2
           // "()", which SQLite rejects.
           if (i == 0)
           {
-            sql = sql + String.Format("{0} {1}", item, colType) + System.Environment.NewLine;
+            sql = sql + String.Format("\"{0}\" {1}", item.ToString().Replace("\"", "\"\""), colType) + System.Environment.NewLine;
           }
           else
           {
             /*
              * 2行目以降のフィールド定義を作成
                 */
-            sql = sql + String.Format(", {0} {1}", item, colType) + System.Environment.NewLine;
+            sql = sql + String.Format(", \"{0}\" {1}", item.ToString().Replace("\"", "\"\""), colType) + System.Environment.NewLine;
           }
           
           i++;
@@ -398,8 +398,8 @@ namespace kintone2pptx2
     public void insertData()
     {
       string tb = "tbl" + app_id;
-      // SQLite データベースの接続文字列
-      SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
+      // SQLite データベースの接続文字列 (途中で例外になってもメソッドを抜けるときに閉じる)
+      using SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
       conn.Open();
 
       // 削除してからインポートする VVVVVVVVVV
@@ -423,12 +423,12 @@ namespace kintone2pptx2
         {
           string col = (string)f;
 
-          string val = (string)d[col];
+          string val = d[col] is JContainer ? d[col].ToString(Newtonsoft.Json.Formatting.None) : (string)d[col];
 
-          fieldlist = fieldlist + col + ",";
+          fieldlist = fieldlist + "\"" + col.Replace("\"", "\"\"") + "\",";
           value = value + "@p" + p + ",";
-          // Missing fields and values that are not strings are stored as an empty string rather
-          // than NULL. A structured value, such as an array, makes the string cast throw.
+          // Missing fields are stored as an empty string rather than NULL. 配列やオブジェクトの値
+          // (チェックボックス、ユーザー選択、テーブルなど) は JSON の文字列にして入れる。
           cmd.Parameters.AddWithValue("@p" + p, val ?? "");
           p++;
         }
@@ -483,8 +483,8 @@ namespace kintone2pptx2
       JObject json = new JObject();
       foreach( var prop in search_conf)
       {
-        // セレクト文のテーブル名部分をアプリIDに置き換えてからセレクトを実正する
-        string sql = prop.Value.ToString().Replace("table", "tbl" + app_id);
+        // セレクト文のテーブル名部分 (単語の table) をアプリIDに置き換えてからセレクトを実正する
+        string sql = System.Text.RegularExpressions.Regex.Replace(prop.Value.ToString(), @"\btable\b", "tbl" + app_id);
         int num = this.selecOne(sql);
         // The stored count is text. -1 only appears if the query returned a value that converts to
         // -1. A NULL result becomes 0.
@@ -501,9 +501,8 @@ namespace kintone2pptx2
     {
       int rec = -1;
       
-      // SQLite データベースの接続文字列
-      SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
-      // This connection is never closed.
+      // SQLite データベースの接続文字列 (メソッドを抜けるときに閉じる)
+      using SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
       conn.Open();
 
       using (var cmd = new SQLiteCommand(sql, conn))
@@ -525,8 +524,8 @@ namespace kintone2pptx2
       string file1 = (string)conf_ppt["template"];
       // テンプレートファイル名とファイル名上書き
       string[] parts = file1.Split('.');
-      string fileNameWithoutExtension = parts[0];
-      string fileExtension = parts[1];
+      string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(file1);
+      string fileExtension = parts[parts.Length - 1];
       // The second-resolution timestamp keeps each run from overwriting the previous output.
       string currentDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
       string file2 = fileNameWithoutExtension + "_" + currentDateTime + "." + fileExtension;
@@ -545,12 +544,13 @@ namespace kintone2pptx2
     {
       // パワーポイント起動
       Microsoft.Office.Interop.PowerPoint.Application pptApp = new Microsoft.Office.Interop.PowerPoint.ApplicationClass();
+      Presentation presentation = null;
   
       try
       {
 
         // テンプレートファイルを開く
-        Presentation presentation = pptApp.Presentations.Open(file1
+        presentation = pptApp.Presentations.Open(file1
           , MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
 
         // 1ページ目のスライドからすべてのシェイプを取り出す
@@ -592,20 +592,19 @@ namespace kintone2pptx2
         // 3. 置換されたPowerPointプレゼンテーションを別の名前で保存（操作を元に戻せないので）
         presentation.SaveAs(file2, PpSaveAsFileType.ppSaveAsDefault);
 
-        // 終了処理
-        presentation.Close();
-        pptApp.Quit();
-
       }
       catch (System.Exception ex)
       {
-        // Errors are only written to the debug output, so a failed export returns normally with no
-        // file and PowerPoint may keep running.
+        // エラーはデバッグ出力に書いてから呼び出し元へ投げ直す (ファイルができていないのに成功としない)
         Debug.WriteLine("エラー: " + ex.Message);
+        throw;
       }
 
       finally
       {
+        // 終了処理 (失敗したときも閉じて PowerPoint を終わらせる)
+        presentation?.Close();
+        pptApp.Quit();
         // リソースの解放 
         ReleaseObject(pptApp);
       }

@@ -34,7 +34,7 @@ namespace kintone2pptx2
                     // An empty arrFields produces "()", and the create statement then fails.
                     if (i == 0)
                     {
-                        sql = sql + string.Format("{0} text", item) + System.Environment.NewLine;
+                        sql = sql + string.Format("\"{0}\" text", item.ToString().Replace("\"", "\"\"")) + System.Environment.NewLine;
                     }
                     else
                     {
@@ -42,7 +42,7 @@ namespace kintone2pptx2
                          * 2行目以降のフィールド定義を作成
                             */
 
-                        sql = sql + string.Format(", {0} text", item) + System.Environment.NewLine;
+                        sql = sql + string.Format(", \"{0}\" text", item.ToString().Replace("\"", "\"\"")) + System.Environment.NewLine;
                     }
                     i++;
                 }
@@ -86,8 +86,8 @@ namespace kintone2pptx2
         public void insertData(JArray fields, JArray data)
         {
             string tb = "tbl3";
-            // SQLite データベースの接続文字列
-            SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
+            // SQLite データベースの接続文字列 (途中で例外になってもメソッドを抜けるときに閉じる)
+            using SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
             conn.Open();
 
             // 削除してからインポートする VVVVVVVVVV
@@ -110,11 +110,11 @@ namespace kintone2pptx2
                 {
                     string col = (string)f;
 
-                    // A missing field is stored as an empty string. A non-string value, such as an
-                    // array, makes the cast throw.
-                    string val = (string)record[col];
+                    // A missing field is stored as an empty string. 配列やオブジェクトの値 (チェックボックス
+                    // など) は JSON の文字列にして入れる。
+                    string val = record[col] is JContainer ? record[col].ToString(Newtonsoft.Json.Formatting.None) : (string)record[col];
 
-                    fieldlist = fieldlist + col + ",";
+                    fieldlist = fieldlist + "\"" + col.Replace("\"", "\"\"") + "\",";
                     value = value + "@p" + p + ",";
                     cmd.Parameters.AddWithValue("@p" + p, val ?? "");
                     p++;
@@ -171,9 +171,8 @@ namespace kintone2pptx2
         public int selecOne(string sql)
         {
             int rec = -1;
-            // SQLite データベースの接続文字列
-            SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
-            // The connection stays open after the method returns.
+            // SQLite データベースの接続文字列 (メソッドを抜けるときに閉じる)
+            using SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
             conn.Open();
 
             using (var cmd = new SQLiteCommand(sql, conn))

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Data.SQLite;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
@@ -20,6 +21,7 @@ namespace kintone2pptx2.Tests
   {
     private static readonly string exeDir = AppDomain.CurrentDomain.BaseDirectory;
     private readonly string before = Directory.GetCurrentDirectory();
+    private readonly string timeZone = Environment.GetEnvironmentVariable("TZ");
     private readonly string dir;
     private HttpListener kintone;
 
@@ -34,6 +36,8 @@ namespace kintone2pptx2.Tests
     {
       kintone?.Stop();
       Environment.SetEnvironmentVariable("KINTONE_URL", null);
+      Environment.SetEnvironmentVariable("TZ", timeZone);
+      TimeZoneInfo.ClearCachedData();
       Directory.SetCurrentDirectory(before);
       Directory.Delete(dir, true);
     }
@@ -89,6 +93,20 @@ namespace kintone2pptx2.Tests
       }
     }
 
+    [DllImport("libc")]
+    private static extern int readlink(string path, byte[] buffer, int size);
+
+    // この作業フォルダの database.sqlite を開いているハンドルの数 (/proc/self/fd で数える)
+    private int OpenDatabaseHandles()
+    {
+      var buffer = new byte[4096];
+      return Directory.GetFileSystemEntries("/proc/self/fd").Count(fd =>
+      {
+        int length = readlink(fd, buffer, buffer.Length);
+        return length > 0 && System.Text.Encoding.UTF8.GetString(buffer, 0, length).EndsWith(Path.GetFileName(dir) + "/database.sqlite");
+      });
+    }
+
     [Fact]
     public void J1_ReadConf_WritesTheThreeSettingFiles()
     {
@@ -133,7 +151,7 @@ namespace kintone2pptx2.Tests
 
       Form1.GetFields();
 
-      var codes = new[] { "レコード番号", "件名", "受付日時", "期日", "状態", "金額" };
+      var codes = new[] { "レコード番号", "件名", "区分", "受付日時", "期日", "状態", "金額" };
       Assert.Equal(codes, Read("全フィールド.json").Values<string>());
       Assert.Equal("CREATOR", (string)JObject.Parse(File.ReadAllText("conf/全フィールド詳細.json"))["作成者"]["type"]);
       using (var book = new XLWorkbook("conf/全フィールド.xlsx"))
@@ -205,17 +223,20 @@ namespace kintone2pptx2.Tests
       Form1.CreateDb();
       Form1.CreateDb(); // 二度目の取り込みで行は増えない
 
-      Assert.Equal(new[] { "レコード番号|TEXT", "件名|TEXT", "受付日時|TIMESTAMP", "期日|TIMESTAMP", "状態|TEXT", "金額|NUMBER" },
+      Assert.Equal(new[] { "レコード番号|TEXT", "件名|TEXT", "区分|TEXT", "受付日時|TIMESTAMP", "期日|TIMESTAMP", "状態|TEXT", "金額|NUMBER" },
         Rows("select name, type from pragma_table_info('tbl1')"));
-      // DATETIME は JST の文字列、DATE はそのまま、空の DATETIME は空のまま、NUMBER は数値
-      Assert.Equal(new[] { "1|2024-01-01 09:00:00|2024-01-10|integer", "4|||integer" },
-        Rows("select レコード番号, cast(受付日時 as text), cast(期日 as text), typeof(金額) from tbl1 where レコード番号 in ('1', '4') order by レコード番号"));
+      // DATETIME は JST の文字列、DATE はそのまま、空の DATETIME は空のまま、NUMBER は数値、チェックボックスは JSON の文字列
+      Assert.Equal(new[] { "1|2024-01-01 09:00:00|2024-01-10|integer|[\"訪問\"]", "4|||integer|[\"メール\"]" },
+        Rows("select レコード番号, cast(受付日時 as text), cast(期日 as text), typeof(金額), 区分 from tbl1 where レコード番号 in ('1', '4') order by レコード番号"));
       Assert.Equal("6", Rows("select count(*) from tbl1").Single());
     }
 
     [Fact]
-    public void ConvertUtcToJst_RejectsATimeThatWillNotParse()
+    public void ConvertUtcToJst_ReadsUtcOnAnyZoneAndRejectsATimeThatWillNotParse()
     {
+      Environment.SetEnvironmentVariable("TZ", "America/New_York"); // UTC でない時間帯の機械
+      TimeZoneInfo.ClearCachedData();
+      Assert.Equal("2024-01-01 09:00:00", kintone2pptx_lib.ConvertUtcToJst("2024-01-01T00:00:00Z"));
       Assert.Throws<ArgumentException>(() => kintone2pptx_lib.ConvertUtcToJst("2024-13-01T00:00:00Z"));
     }
 
@@ -229,11 +250,15 @@ namespace kintone2pptx2.Tests
       File.WriteAllText("conf/検索式.json", new JObject { ["{全件}"] = "select count(*) from table",
         ["{完了}"] = "select count(*) from table where 状態 = '完了'" }.ToString());
 
+      GC.Collect(); // 前の段階で捨てたコマンドが持つハンドルを片付けてから数える
+      GC.WaitForPendingFinalizers();
+      int handles = OpenDatabaseHandles();
       Form1.Search();
 
       var data = JObject.Parse(File.ReadAllText("conf/ppt用データ.json"));
       Assert.Equal("6", (string)data["{全件}"]);
       Assert.Equal("3", (string)data["{完了}"]);
+      Assert.Equal(handles, OpenDatabaseHandles()); // 検索のたびの接続は閉じている
     }
 
     // createPpt はテンプレートと出力先を実行ファイル (テストではテストホスト) の横に探すので、
@@ -253,6 +278,9 @@ namespace kintone2pptx2.Tests
         var cells = doc.PresentationPart.SlideParts.Single().Slide.Descendants<A.TableCell>().Select(c => c.InnerText);
         Assert.Equal(new[] { "項目", "件数", "全件", "6", "完了", "3", "対応中", "{対応中}", "金額1万円以上", "{高額}" }, cells);
       }
+      // テンプレートがなければ例外になり、出力ファイルはできない
+      Assert.ThrowsAny<Exception>(() => new kintone2pptx_lib().ReplaceText(data, exeDir.TrimEnd('/') + "\\template\\無い.pptx", Directory.GetCurrentDirectory() + "\\無い_20240101_000000.pptx"));
+      Assert.False(File.Exists("無い_20240101_000000.pptx"));
     }
 
     [Fact]
@@ -262,7 +290,7 @@ namespace kintone2pptx2.Tests
       WriteConf();
       Download();
       Form1.CreateDb();
-      var fields = new JArray("レコード番号", "状態");
+      var fields = new JArray("レコード番号", "状態", "区分");
 
       var lib = new sqlite3_lib();
       lib.CreateTable(fields);
@@ -273,7 +301,12 @@ namespace kintone2pptx2.Tests
       Console.SetOut(output);
       try { lib.selectData(); } finally { Console.SetOut(console); }
 
+      GC.Collect(); // 前の段階で捨てたコマンドが持つハンドルを片付けてから数える
+      GC.WaitForPendingFinalizers();
+      int handles = OpenDatabaseHandles();
       Assert.Equal(3, lib.selecOne("select count(*) from tbl3 where 状態 = '完了'"));
+      Assert.Equal(handles, OpenDatabaseHandles());
+      Assert.Equal("[\"電話\",\"メール\"]", Rows("select 区分 from tbl3 where レコード番号 = '2'").Single());
       Assert.Equal("6", Rows("select count(*) from tbl3").Single());
       Assert.StartsWith("6" + Environment.NewLine + "納品" + Environment.NewLine, output.ToString());
     }
