@@ -329,6 +329,7 @@ namespace kintone2pptx2
 
         //テーブルのフィールド定義作成
         foreach (JToken item in arrFields) {
+          string colName = "\"" + item.ToString().Replace("\"", "\"\"") + "\"";
           string colType = "text";
           //フィールドタイプ
           string power_sql_type = (string)objFieldsDetail[item.ToString()]["type"];
@@ -349,14 +350,14 @@ namespace kintone2pptx2
           // "()", which SQLite rejects.
           if (i == 0)
           {
-            sql = sql + String.Format("\"{0}\" {1}", item.ToString().Replace("\"", "\"\""), colType) + System.Environment.NewLine;
+            sql = sql + String.Format("{0} {1}", colName, colType) + System.Environment.NewLine;
           }
           else
           {
             /*
              * 2行目以降のフィールド定義を作成
                 */
-            sql = sql + String.Format(", \"{0}\" {1}", item.ToString().Replace("\"", "\"\""), colType) + System.Environment.NewLine;
+            sql = sql + String.Format(", {0} {1}", colName, colType) + System.Environment.NewLine;
           }
           
           i++;
@@ -524,7 +525,7 @@ namespace kintone2pptx2
       string file1 = (string)conf_ppt["template"];
       // テンプレートファイル名とファイル名上書き
       string[] parts = file1.Split('.');
-      string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(file1);
+      string fileNameWithoutExtension = string.Join(".", parts, 0, parts.Length - 1);
       string fileExtension = parts[parts.Length - 1];
       // The second-resolution timestamp keeps each run from overwriting the previous output.
       string currentDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");

@@ -31,10 +31,11 @@ namespace kintone2pptx2
                 //テーブルのフィールド定義作成
                 foreach (JToken item in arrFields)
                 {
+                    string colName = "\"" + item.ToString().Replace("\"", "\"\"") + "\"";
                     // An empty arrFields produces "()", and the create statement then fails.
                     if (i == 0)
                     {
-                        sql = sql + string.Format("\"{0}\" text", item.ToString().Replace("\"", "\"\"")) + System.Environment.NewLine;
+                        sql = sql + string.Format("{0} text", colName) + System.Environment.NewLine;
                     }
                     else
                     {
@@ -42,7 +43,7 @@ namespace kintone2pptx2
                          * 2行目以降のフィールド定義を作成
                             */
 
-                        sql = sql + string.Format(", \"{0}\" text", item.ToString().Replace("\"", "\"\"")) + System.Environment.NewLine;
+                        sql = sql + string.Format(", {0} text", colName) + System.Environment.NewLine;
                     }
                     i++;
                 }

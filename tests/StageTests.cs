@@ -107,6 +107,16 @@ namespace kintone2pptx2.Tests
       });
     }
 
+    // action が終わったあとに開いたまま残した database.sqlite のハンドルの数
+    private int HandlesLeftBy(Action action)
+    {
+      GC.Collect(); // 前の段階で捨てたコマンドが持つハンドルを片付けてから数える
+      GC.WaitForPendingFinalizers();
+      int handles = OpenDatabaseHandles();
+      action();
+      return OpenDatabaseHandles() - handles;
+    }
+
     [Fact]
     public void J1_ReadConf_WritesTheThreeSettingFiles()
     {
@@ -250,15 +260,11 @@ namespace kintone2pptx2.Tests
       File.WriteAllText("conf/検索式.json", new JObject { ["{全件}"] = "select count(*) from table",
         ["{完了}"] = "select count(*) from table where 状態 = '完了'" }.ToString());
 
-      GC.Collect(); // 前の段階で捨てたコマンドが持つハンドルを片付けてから数える
-      GC.WaitForPendingFinalizers();
-      int handles = OpenDatabaseHandles();
-      Form1.Search();
+      Assert.Equal(0, HandlesLeftBy(Form1.Search)); // 検索のたびの接続は閉じている
 
       var data = JObject.Parse(File.ReadAllText("conf/ppt用データ.json"));
       Assert.Equal("6", (string)data["{全件}"]);
       Assert.Equal("3", (string)data["{完了}"]);
-      Assert.Equal(handles, OpenDatabaseHandles()); // 検索のたびの接続は閉じている
     }
 
     // createPpt はテンプレートと出力先を実行ファイル (テストではテストホスト) の横に探すので、
@@ -301,11 +307,9 @@ namespace kintone2pptx2.Tests
       Console.SetOut(output);
       try { lib.selectData(); } finally { Console.SetOut(console); }
 
-      GC.Collect(); // 前の段階で捨てたコマンドが持つハンドルを片付けてから数える
-      GC.WaitForPendingFinalizers();
-      int handles = OpenDatabaseHandles();
-      Assert.Equal(3, lib.selecOne("select count(*) from tbl3 where 状態 = '完了'"));
-      Assert.Equal(handles, OpenDatabaseHandles());
+      int count = 0;
+      Assert.Equal(0, HandlesLeftBy(() => count = lib.selecOne("select count(*) from tbl3 where 状態 = '完了'")));
+      Assert.Equal(3, count);
       Assert.Equal("[\"電話\",\"メール\"]", Rows("select 区分 from tbl3 where レコード番号 = '2'").Single());
       Assert.Equal("6", Rows("select count(*) from tbl3").Single());
       Assert.StartsWith("6" + Environment.NewLine + "納品" + Environment.NewLine, output.ToString());
