@@ -270,10 +270,10 @@ namespace kintone2pptx2
 
         // The configured query is placed directly before "order by", so it must be a bare
         // condition or empty.
-        string query1 = string.Format("{0} order by {1} desc limit {2} offset {3}",this.query, orderField, limit, offset);
+        string page_query = string.Format("{0} order by {1} desc limit {2} offset {3}",this.query, orderField, limit, offset);
         // kintone api urlづくり
         // https://{domain}.cybozu.com/k/v1/records.json?app={app_id}&query=レコード番号 > 5250 order by レコード番号 desc limit 500 offset 0&fields=xx,xx,xx&totalCount=true 
-        string sub_url = "records.json?app=" + this.app_id + "&totalCount=true" + "&query=" + query1 +  "&fields=" + fields;
+        string sub_url = "records.json?app=" + this.app_id + "&totalCount=true" + "&query=" + page_query +  "&fields=" + fields;
         
         // kintone apiリクエスト
         JObject objresponse = this.kintoneApi(sub_url, "get", null);
@@ -332,12 +332,12 @@ namespace kintone2pptx2
           string colName = "\"" + item.ToString().Replace("\"", "\"\"") + "\"";
           string colType = "text";
           //フィールドタイプ
-          string power_sql_type = (string)objFieldsDetail[item.ToString()]["type"];
-          if(power_sql_type == "NUMBER")
+          string field_type = (string)objFieldsDetail[item.ToString()]["type"];
+          if(field_type == "NUMBER")
           {
             colType = "NUMBER";
           }
-          else if(power_sql_type == "DATETIME" || power_sql_type == "DATE")
+          else if(field_type == "DATETIME" || field_type == "DATE")
           {
             colType = "TIMESTAMP";
           }
@@ -522,26 +522,26 @@ namespace kintone2pptx2
       JObject ppt_data = JObject.Parse(File.ReadAllText("conf\\ppt用データ.json"));
 
       string path = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-      string file1 = (string)conf_ppt["template"];
+      string template_file = (string)conf_ppt["template"];
       // テンプレートファイル名とファイル名上書き
-      string[] parts = file1.Split('.');
+      string[] parts = template_file.Split('.');
       string fileNameWithoutExtension = string.Join(".", parts, 0, parts.Length - 1);
       string fileExtension = parts[parts.Length - 1];
       // The second-resolution timestamp keeps each run from overwriting the previous output.
       string currentDateTime = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-      string file2 = fileNameWithoutExtension + "_" + currentDateTime + "." + fileExtension;
+      string output_file = fileNameWithoutExtension + "_" + currentDateTime + "." + fileExtension;
       // テンプレートファイルのパス
-      string file_path1 = path + "\\template\\" + file1;
+      string template_path = path + "\\template\\" + template_file;
       //書き出し先ファイルのパス
-      string file_path2 = path + "\\output\\" + file2;
+      string output_path = path + "\\output\\" + output_file;
 
       // パワーポイント書き出し
-      this.ReplaceText(ppt_data, file_path1, file_path2);
+      this.ReplaceText(ppt_data, template_path, output_path);
 
     }
 
     // パワーポイントの検索文字列を置き換えて別名で保存
-    public void ReplaceText(JObject ppt_data, string file1, string file2)
+    public void ReplaceText(JObject ppt_data, string template_path, string output_path)
     {
       // パワーポイント起動
       Microsoft.Office.Interop.PowerPoint.Application pptApp = new Microsoft.Office.Interop.PowerPoint.ApplicationClass();
@@ -551,17 +551,17 @@ namespace kintone2pptx2
       {
 
         // テンプレートファイルを開く
-        presentation = pptApp.Presentations.Open(file1
+        presentation = pptApp.Presentations.Open(template_path
           , MsoTriState.msoFalse, MsoTriState.msoFalse, MsoTriState.msoFalse);
 
         // 1ページ目のスライドからすべてのシェイプを取り出す
-        foreach(Shape shape2 in presentation.Slides[1].Shapes)
+        foreach(Shape shape in presentation.Slides[1].Shapes)
         {
           // Only the first table shape on slide 1 is processed. The break skips any later tables.
-          if(shape2.HasTable == Microsoft.Office.Core.MsoTriState.msoTrue)
+          if(shape.HasTable == Microsoft.Office.Core.MsoTriState.msoTrue)
           {
             // テーブル描画して取得
-            Table table = shape2.Table;
+            Table table = shape.Table;
             // 2. テーブルのすべてのセルをループ処理
             for (int row = 1; row <= table.Rows.Count; row++)
             {
@@ -570,12 +570,12 @@ namespace kintone2pptx2
                 // セルのテキストを取得
                 string text = table.Cell(row, col).Shape.TextFrame.TextRange.Text;
                 // 置換文字列があれば置換
-                foreach (JProperty prob in ppt_data.Properties())
+                foreach (JProperty prop in ppt_data.Properties())
                 {
                   // A cell is replaced only when its whole text equals a search key exactly.
-                  if(text == prob.Name)
+                  if(text == prop.Name)
                   {
-                    table.Cell(row, col).Shape.TextFrame.TextRange.Text = (string)prob.Value;
+                    table.Cell(row, col).Shape.TextFrame.TextRange.Text = (string)prop.Value;
                   }
                 }
 
@@ -586,12 +586,12 @@ namespace kintone2pptx2
           }
           else
           {
-            Debug.WriteLine(shape2.Name);
+            Debug.WriteLine(shape.Name);
           }
         }
         
         // 3. 置換されたPowerPointプレゼンテーションを別の名前で保存（操作を元に戻せないので）
-        presentation.SaveAs(file2, PpSaveAsFileType.ppSaveAsDefault);
+        presentation.SaveAs(output_path, PpSaveAsFileType.ppSaveAsDefault);
 
       }
       catch (System.Exception ex)
