@@ -152,7 +152,7 @@ namespace kintone2pptx2
         // columns.
         if (user_fields.Any(str => str == (string)item.Value["type"]) == false) // フィールド区分がユーザ登録系以外なら
         {
-          excludeUserFields.Add(((string)item.Value["code"]).ToString()); // フィールド名をフィールド配列に格納
+          excludeUserFields.Add((string)item.Value["code"]); // フィールド名をフィールド配列に格納
         }
 
       }
@@ -163,7 +163,7 @@ namespace kintone2pptx2
 
       // ファイル書き込み  /全フィールドの詳細情報、名前のみ
       System.IO.File.WriteAllText("conf\\全フィールド詳細.json", this.objFieldsDetail.ToString());
-      System.IO.File.WriteAllText("conf\\全フィールド.json", (JArray.FromObject(result_array)).ToString());
+      System.IO.File.WriteAllText("conf\\全フィールド.json", JArray.FromObject(result_array).ToString());
 
       //// Excelの一行目にフィールド名を書く
       using (var workbook = new XLWorkbook())
@@ -228,8 +228,7 @@ namespace kintone2pptx2
       string responseString = response.Content.ReadAsStringAsync().Result;
       // The status code is not checked. An error reply is parsed like data, and a body that is not
       // JSON throws here.
-      JObject objresponse = JObject.Parse(responseString);
-      return objresponse;
+      return JObject.Parse(responseString);
     }
 
     // フィールドのファイルを読み込む
@@ -366,7 +365,7 @@ namespace kintone2pptx2
       // テーブルを作る
       sql += ")";
       cmd = new SQLiteCommand(sql, conn);
-      int rowsAffected = cmd.ExecuteNonQuery(); // テーブル作成
+      cmd.ExecuteNonQuery(); // テーブル作成
       }
 
       finally
@@ -440,7 +439,7 @@ namespace kintone2pptx2
         // 同様のinsert文を実行する
         string insertQuery = "insert into " + tb + " (" + fieldlist + ") values " + value;
         cmd.CommandText = insertQuery;
-        int rowsAffected = cmd.ExecuteNonQuery();
+        cmd.ExecuteNonQuery();
 
       }
 
@@ -620,7 +619,6 @@ namespace kintone2pptx2
       try
       {
         Marshal.ReleaseComObject(obj);
-        obj = null;
       }
       catch (Exception ex)
       {

@@ -51,7 +51,7 @@ namespace kintone2pptx2
                 // テーブルを作る
                 sql += ")";
                 cmd = new SQLiteCommand(sql, conn);
-                int rowsAffected = cmd.ExecuteNonQuery(); // テーブル作成
+                cmd.ExecuteNonQuery(); // テーブル作成
             }
 
             finally
@@ -128,7 +128,7 @@ namespace kintone2pptx2
                 string insertQuery = "insert into " + tb + " (" + fieldlist + ") values " + value;
                 Debug.WriteLine(insertQuery);
                 cmd.CommandText = insertQuery;
-                int rowsAffected = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
 
             }
 
