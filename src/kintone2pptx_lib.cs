@@ -36,7 +36,7 @@ namespace kintone2pptx2
     private JArray arrFields = null; // 出力されるフィールド
     private JObject objFieldsDetail = null; // フィールドの詳細情報  
 
-    private JArray arrRecords = null;   // jsonフィールドの詳細情報    
+    private JArray arrRecords = null;   // レコードの一覧    
 
     // Excel設定ファイルを読み込み
     public void ReadConf(string excel_file)
@@ -290,7 +290,7 @@ namespace kintone2pptx2
       return records;
     }
 
-    // レコードを取得して外部ファイルに書き出しhs
+    // レコードを取得して外部ファイルに書き出す
     public void GetRecords()
     {
       // Paging is sorted by the record number field, which must be valid in the app.
@@ -483,7 +483,7 @@ namespace kintone2pptx2
       JObject json = new JObject();
       foreach( var prop in search_conf)
       {
-        // セレクト文のテーブル名部分 (単語の table) をアプリIDに置き換えてからセレクトを実正する
+        // セレクト文のテーブル名部分 (単語の table) をアプリIDに置き換えてからセレクトを実行する
         string sql = System.Text.RegularExpressions.Regex.Replace(prop.Value.ToString(), @"\btable\b", "tbl" + app_id);
         int num = this.selecOne(sql);
         // The stored count is text. -1 only appears if the query returned a value that converts to
@@ -561,7 +561,7 @@ namespace kintone2pptx2
           {
             // テーブル描画して取得
             Table table = shape.Table;
-            // 2. テーブルのすべてのセルをループ処理
+            // テーブルのすべてのセルをループ処理
             for (int row = 1; row <= table.Rows.Count; row++)
             {
               for (int col = 1; col <= table.Columns.Count; col++)
@@ -589,7 +589,7 @@ namespace kintone2pptx2
           }
         }
         
-        // 3. 置換されたPowerPointプレゼンテーションを別の名前で保存（操作を元に戻せないので）
+        // 置換されたPowerPointプレゼンテーションを別の名前で保存（操作を元に戻せないので）
         presentation.SaveAs(output_path, PpSaveAsFileType.ppSaveAsDefault);
 
       }
