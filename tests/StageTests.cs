@@ -1,4 +1,4 @@
-// 各段階 (J1-J7) を、画面のボタンと同じ順に kintone2pptx_lib を呼んで確かめる。
+// 各段階を、画面のボタンと同じ順に kintone2pptx_lib を呼んで確かめる。
 // 段階は作業フォルダの conf\ と database.sqlite を使うので、テストごとに空の作業フォルダへ移り、並列には走らせない。
 using System;
 using System.IO;
@@ -118,7 +118,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J1_ReadConf_WritesTheThreeSettingFiles()
+    public void ReadConf_WritesTheThreeSettingFiles()
     {
       using (var book = new XLWorkbook())
       {
@@ -154,7 +154,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J2_GetFields_LeavesOutSystemFieldsAndSorts()
+    public void GetFields_LeavesOutSystemFieldsAndSorts()
     {
       StartKintone();
       WriteConf();
@@ -171,7 +171,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J3_GetRecords_PagesThroughEveryRecordOnce()
+    public void GetRecords_PagesThroughEveryRecordOnce()
     {
       StartKintone(app => app["records"] = new JArray(Enumerable.Range(1, 1201).Select(i => new JObject {
         ["レコード番号"] = new JObject { ["type"] = "RECORD_NUMBER", ["value"] = i.ToString() },
@@ -187,7 +187,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J3_EmptyFieldRow_RequestsAllFields()
+    public void EmptyFieldRow_RequestsAllFields()
     {
       StartKintone();
       WriteConf();
@@ -200,7 +200,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J3_GuestSpaceAndQuery_ReachTheGuestAppAndFilter()
+    public void GuestSpaceAndQuery_ReachTheGuestAppAndFilter()
     {
       StartKintone(app => app["space_id"] = "7");
       WriteConf(conf => { conf["space_id"] = "7"; conf["isGuest"] = "1"; conf["query"] = "状態 = \"完了\" and 金額 > 10000"; });
@@ -211,7 +211,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J3_WrongToken_ThrowsAndWritesNoRecords()
+    public void WrongToken_ThrowsAndWritesNoRecords()
     {
       StartKintone();
       WriteConf();
@@ -224,7 +224,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J4_CreateDb_TypesColumnsAndStoresJstText()
+    public void CreateDb_TypesColumnsAndStoresJstText()
     {
       StartKintone();
       WriteConf();
@@ -251,7 +251,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J5_SqlExecute_StoresEachKeysCount()
+    public void SqlExecute_StoresEachKeysCount()
     {
       StartKintone();
       WriteConf();
@@ -270,7 +270,7 @@ namespace kintone2pptx2.Tests
     // createPpt はテンプレートと出力先を実行ファイル (テストではテストホスト) の横に探すので、
     // createPpt と同じ形の Windows パスで ReplaceText を呼ぶ
     [Fact]
-    public void J6_ReplaceText_FillsTheKeyCellsOfACopy()
+    public void ReplaceText_FillsTheKeyCellsOfACopy()
     {
       string template = Path.Combine(exeDir, "template", "集計.pptx");
       byte[] before = File.ReadAllBytes(template);
@@ -290,7 +290,7 @@ namespace kintone2pptx2.Tests
     }
 
     [Fact]
-    public void J7_Sqlite3Lib_FillsTbl3AndPrintsTbl1()
+    public void Sqlite3Lib_FillsTbl3AndPrintsTbl1()
     {
       StartKintone();
       WriteConf();
