@@ -310,7 +310,7 @@ namespace kintone2pptx2
     public void CreateTable()
     {
       // The table name is concatenated into SQL, so the app id must make a valid SQLite identifier.
-      // 列名 (フィールドコード) は " で囲み、中の " は二つにして SQL に入れる。
+      // 列名 (フィールドコード) は QuoteName で囲んで SQL に入れる。
       string tb = "tbl" + app_id; // app_id is :テーブル名
       // SQLite データベースの接続
       SQLiteConnection conn = new SQLiteConnection("Data Source=database.sqlite;Version=3;");
@@ -328,7 +328,7 @@ namespace kintone2pptx2
 
         //テーブルのフィールド定義作成
         foreach (JToken item in arrFields) {
-          string colName = "\"" + item.ToString().Replace("\"", "\"\"") + "\"";
+          string colName = QuoteName(item.ToString());
           string colType = "text";
           //フィールドタイプ
           string field_type = (string)objFieldsDetail[item.ToString()]["type"];
@@ -394,6 +394,12 @@ namespace kintone2pptx2
         return jstDateTime.ToString("yyyy-MM-dd HH:mm:ss");
     }
 
+    // 列名 (フィールドコード) を " で囲み、中の " は二つにする。CREATE と INSERT (sqlite3_lib も) が同じ形になるよう、ここだけで作る
+    internal static string QuoteName(string name)
+    {
+      return "\"" + name.Replace("\"", "\"\"") + "\"";
+    }
+
     // sqliteテーブルにデータをインポートする
     public void insertData()
     {
@@ -425,7 +431,7 @@ namespace kintone2pptx2
 
           string val = d[col] is JContainer ? d[col].ToString(Newtonsoft.Json.Formatting.None) : (string)d[col];
 
-          fieldlist = fieldlist + "\"" + col.Replace("\"", "\"\"") + "\",";
+          fieldlist = fieldlist + QuoteName(col) + ",";
           value = value + "@p" + p + ",";
           // Missing fields are stored as an empty string rather than NULL. 配列やオブジェクトの値
           // (チェックボックス、ユーザー選択、テーブルなど) は JSON の文字列にして入れる。

@@ -31,7 +31,7 @@ namespace kintone2pptx2
                 //テーブルのフィールド定義作成
                 foreach (JToken item in arrFields)
                 {
-                    string colName = "\"" + item.ToString().Replace("\"", "\"\"") + "\"";
+                    string colName = kintone2pptx_lib.QuoteName(item.ToString());
                     // An empty arrFields produces "()", and the create statement then fails.
                     if (i == 0)
                     {
@@ -115,7 +115,7 @@ namespace kintone2pptx2
                     // など) は JSON の文字列にして入れる。
                     string val = record[col] is JContainer ? record[col].ToString(Newtonsoft.Json.Formatting.None) : (string)record[col];
 
-                    fieldlist = fieldlist + "\"" + col.Replace("\"", "\"\"") + "\",";
+                    fieldlist = fieldlist + kintone2pptx_lib.QuoteName(col) + ",";
                     value = value + "@p" + p + ",";
                     cmd.Parameters.AddWithValue("@p" + p, val ?? "");
                     p++;
